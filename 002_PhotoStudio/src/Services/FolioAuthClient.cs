@@ -77,7 +77,13 @@ public sealed class FolioAuthClient
 
     public Task DeleteLocalSessionAsync()
     {
-        File.Delete(GetSessionPath());
+        // Windows throws for a missing folder, so a session never saved is checked for first.
+        var path = GetSessionPath();
+        if (File.Exists(path))
+        {
+            File.Delete(path);
+        }
+
         return Task.CompletedTask;
     }
 
