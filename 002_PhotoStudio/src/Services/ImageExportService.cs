@@ -1165,7 +1165,7 @@ public sealed class ImageExportService
             for (var x = thickness / 2; x < canvas.Width - thickness; x += gap)
             {
                 context.Fill(Color.Black, new RectangleF(x, top / 2f, hole, hole));
-                context.Fill(Color.Black, new RectangleF(x, canvas.Height - top - hole / 2f, hole, hole));
+                context.Fill(Color.Black, new RectangleF(x, canvas.Height - top / 2f - hole, hole, hole));
             }
 
             context.Draw(frameColor, Math.Max(2, thickness / 8), new RectangleF(thickness, thickness, canvas.Width - thickness * 2, canvas.Height - thickness * 2));
