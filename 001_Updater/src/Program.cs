@@ -120,7 +120,7 @@ internal sealed class UpdateForm : Form {
     }
 
     private static async Task<UpdateManifest> DownloadManifestAsync(string manifestUrl) {
-        await using Stream stream = await HttpClient.GetStreamAsync(manifestUrl);
+        using Stream stream = await HttpClient.GetStreamAsync(manifestUrl);
         UpdateManifest? manifest = await JsonSerializer.DeserializeAsync(stream, UpdateJsonContext.Default.UpdateManifest);
         if (manifest is null || string.IsNullOrWhiteSpace(manifest.Version) || string.IsNullOrWhiteSpace(manifest.PackageUrl) || string.IsNullOrWhiteSpace(manifest.Sha256)) {
             throw new InvalidOperationException("업데이트 manifest 형식이 올바르지 않습니다.");
@@ -141,8 +141,8 @@ internal sealed class UpdateForm : Form {
         response.EnsureSuccessStatusCode();
 
         long? totalBytes = response.Content.Headers.ContentLength;
-        await using Stream source = await response.Content.ReadAsStreamAsync();
-        await using FileStream target = File.Create(packagePath);
+        using Stream source = await response.Content.ReadAsStreamAsync();
+        using FileStream target = File.Create(packagePath);
         byte[] buffer = new byte[128 * 1024];
         long downloadedBytes = 0;
 
@@ -165,9 +165,9 @@ internal sealed class UpdateForm : Form {
 
     private async Task VerifyPackageAsync(string packagePath, string expectedSha256) {
         SetStatus("업데이트 파일 검증 중...");
-        await using FileStream stream = File.OpenRead(packagePath);
+        using FileStream stream = File.OpenRead(packagePath);
         string actual = Convert.ToHexString(await SHA256.HashDataAsync(stream));
-        string expected = expectedSha256.Replace(" ", string.Empty, StringComparison.Ordinal).Replace("-", string.Empty, StringComparison.Ordinal);
+        string expected = expectedSha256.Replace(" ", string.Empty).Replace("-", string.Empty);
         if (!actual.Equals(expected, StringComparison.OrdinalIgnoreCase)) {
             throw new InvalidOperationException("업데이트 파일 SHA-256 값이 일치하지 않습니다.");
         }
@@ -178,7 +178,7 @@ internal sealed class UpdateForm : Form {
     private string ExtractPackage(string packagePath) {
         SetStatus("업데이트 파일 압축 해제 중...");
         string extractDirectory = CreateTempDirectory();
-        ZipFile.ExtractToDirectory(packagePath, extractDirectory, overwriteFiles: true);
+        ZipFile.ExtractToDirectory(packagePath, extractDirectory);
         Log("압축 해제 완료");
         return FindPayloadDirectory(extractDirectory);
     }
@@ -281,7 +281,7 @@ internal sealed class UpdateForm : Form {
     }
 
     private static bool TryParseVersion(string value, out Version version) {
-        string[] parts = value.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] parts = value.Split('.').Select(part => part.Trim()).Where(part => part.Length > 0).ToArray();
         if (parts.Length is < 2 or > 4 || parts.Any(part => !int.TryParse(part, out _))) {
             version = new Version();
             return false;
@@ -315,13 +315,6 @@ internal sealed class UpdateForm : Form {
         logTextBox.AppendText($"[{DateTime.Now:HH:mm:ss}] {text}{Environment.NewLine}");
     }
 }
-
-internal sealed record UpdateManifest(
-    [property: JsonPropertyName("version")] string Version,
-    [property: JsonPropertyName("packageUrl")] string PackageUrl,
-    [property: JsonPropertyName("sha256")] string Sha256,
-    [property: JsonPropertyName("launchExecutable")] string LaunchExecutable,
-    [property: JsonPropertyName("releaseNotes")] string ReleaseNotes);
 
 internal sealed record UpdateArguments(string ManifestUrl, string AppDirectory, string AppExecutable, int AppProcessId, string CurrentVersion) {
     public static UpdateArguments Parse(string[] args) {
