@@ -209,20 +209,8 @@ public partial class MainViewModel : ObservableObject
     /// <summary>
     /// Copies the eleven tone values of adjustments; rotation, filter and resize stay.
     /// </summary>
-    public void ApplyCheckedAdjustments(EditState adjustments) => ApplyToCheckedPhotos((_, state) =>
-    {
-        state.Brightness = adjustments.Brightness;
-        state.Contrast = adjustments.Contrast;
-        state.Highlights = adjustments.Highlights;
-        state.Shadows = adjustments.Shadows;
-        state.WhiteBalance = adjustments.WhiteBalance;
-        state.Saturation = adjustments.Saturation;
-        state.Sharpness = adjustments.Sharpness;
-        state.Vignette = adjustments.Vignette;
-        state.Temperature = adjustments.Temperature;
-        state.Tint = adjustments.Tint;
-        state.Texture = adjustments.Texture;
-    });
+    public void ApplyCheckedAdjustments(EditState adjustments) =>
+        ApplyToCheckedPhotos((_, state) => CopyAdjustments(adjustments, state));
 
     public void ApplyCheckedFilter(PhotoFilter filter) => ApplyToCheckedPhotos((_, state) => state.Filter = filter);
 
@@ -466,17 +454,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             EditState.RotationDegrees = source.RotationDegrees;
-            EditState.Brightness = source.Brightness;
-            EditState.Contrast = source.Contrast;
-            EditState.Highlights = source.Highlights;
-            EditState.Shadows = source.Shadows;
-            EditState.WhiteBalance = source.WhiteBalance;
-            EditState.Saturation = source.Saturation;
-            EditState.Sharpness = source.Sharpness;
-            EditState.Vignette = source.Vignette;
-            EditState.Temperature = source.Temperature;
-            EditState.Tint = source.Tint;
-            EditState.Texture = source.Texture;
+            CopyAdjustments(source, EditState);
             EditState.Filter = source.Filter;
             EditState.ResizeEnabled = source.ResizeEnabled;
             EditState.ResizeWidth = source.ResizeWidth;
@@ -486,6 +464,21 @@ public partial class MainViewModel : ObservableObject
         {
             isLoadingEditState = false;
         }
+    }
+
+    private static void CopyAdjustments(EditState source, EditState target)
+    {
+        target.Brightness = source.Brightness;
+        target.Contrast = source.Contrast;
+        target.Highlights = source.Highlights;
+        target.Shadows = source.Shadows;
+        target.WhiteBalance = source.WhiteBalance;
+        target.Saturation = source.Saturation;
+        target.Sharpness = source.Sharpness;
+        target.Vignette = source.Vignette;
+        target.Temperature = source.Temperature;
+        target.Tint = source.Tint;
+        target.Texture = source.Texture;
     }
 
     private void ShowFrame(FrameKind kind)
