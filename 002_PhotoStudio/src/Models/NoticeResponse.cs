@@ -11,5 +11,7 @@ namespace PhotoStudio.Models;
 public sealed record NoticeResponse(
     [property: JsonPropertyName("id")] int Id,
     [property: JsonPropertyName("title")] string? Title,
-    [property: JsonPropertyName("content")] string? Content
+    [property: JsonPropertyName("content")] string? Content,
+    // Optional image attached to the notice, as Base64-encoded file bytes.
+    [property: JsonPropertyName("attachmentData")] string? AttachmentData = null
 );

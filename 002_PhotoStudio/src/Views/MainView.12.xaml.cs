@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using PhotoStudio.Models;
 using PhotoStudio.Services;
-using PhotoStudio.Utils;
 using System;
 using System.Text.Json;
 using System.Collections.Concurrent;
@@ -52,93 +51,6 @@ public sealed partial class MainView
             // Any picker failure is reported in the status bar and treated the same as a cancel.
             viewModel.StatusMessage = L("내보낼 폴더를 선택할 수 없습니다.", "Could not select an export folder.");
             return null;
-        }
-    }
-
-    private async Task UpdatePreviewImageAsync(CancellationToken cancellationToken = default)
-    {
-        var photo = viewModel.SelectedPhoto;
-        // With no selection or a file that no longer exists on disk, the preview is cleared rather
-        // than left showing the previous photo.
-        if (photo == null || !File.Exists(photo.Path))
-        {
-            PreviewImage.Source = null;
-            return;
-        }
-
-        // Each call claims a new version; a render only updates the preview if no later call has
-        // started, so a slow earlier render cannot overwrite a newer one.
-        var renderVersion = ++previewRenderVersion;
-
-        try
-        {
-            // Edit and frame settings are captured on the UI thread before the wait, so the
-            // background render sees one consistent set even if sliders move meanwhile.
-            var editState = CreateEditStateSnapshot();
-            var frameOptions = CreateFrameOptionsSnapshot();
-
-            // The gate lets only a limited number of renders run at once; waiting honours
-            // cancellation, and a cancelled wait lands in the OperationCanceledException handler
-            // without releasing.
-            await previewRenderGate.WaitAsync(cancellationToken);
-            byte[]? rendered;
-
-            try
-            {
-                rendered = await Task.Run(() =>
-                {
-                    return ImageProcessor.RenderPreviewJpegBytesPhoto(
-                        photo.Path,
-                        photo.CreatedAt,
-                        photo.ExifData,
-                        Face.None,
-                        frameOptions,
-                        new MarkupOptions
-                        {
-                            Enabled = false
-                        },
-                        editState,
-                        new WatermarkOptions(),
-                        PreviewFrameWidth,
-                        PreviewJpegQuality);
-                }, cancellationToken);
-            }
-            finally
-            {
-                // Released in finally so a failed or cancelled render never leaves the gate held
-                // and blocks every later preview.
-                previewRenderGate.Release();
-            }
-
-            if (cancellationToken.IsCancellationRequested || rendered == null)
-                return;
-
-            using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-            await stream.WriteAsync(rendered.AsBuffer());
-            // The stream position is at the end after writing; rewinding to zero lets the bitmap
-            // read from the start.
-            stream.Seek(0);
-
-            var bitmap = new BitmapImage();
-            await bitmap.SetSourceAsync(stream);
-
-            // Checked again after decoding because another render or a cancellation may have
-            // arrived during the awaits.
-            if (!cancellationToken.IsCancellationRequested && renderVersion == previewRenderVersion)
-                PreviewImage.Source = bitmap;
-        }
-        catch (OperationCanceledException)
-        {
-            // Cancellation is expected when a newer preview supersedes this one, so the current
-            // image is left as is.
-            return;
-        }
-        catch
-        {
-            // On any render failure the thumbnail is shown instead, under the same staleness rule
-            // as a successful render.
-            if (!cancellationToken.IsCancellationRequested && renderVersion == previewRenderVersion)
-                PreviewImage.Source = photo.Thumbnail;
         }
     }
 
@@ -189,47 +101,6 @@ public sealed partial class MainView
         await dialog.ShowAsync();
     }
 
-    private async Task ShowNoticeDialogAsync(NoticeResponse notice, bool showDismissOption = false)
-    {
-        CheckBox? dismissCheckBox = null;
-        var content = new StackPanel { Spacing = 12 };
-        content.Children.Add(new ScrollViewer
-        {
-            MaxHeight = 360,
-            Content = new TextBlock
-            {
-                Text = notice.Content,
-                TextWrapping = TextWrapping.Wrap
-            }
-        });
-
-        // The dismiss option only appears for notices with a positive id, since that id is what
-        // gets stored as suppressed.
-        if (showDismissOption && notice.Id > 0)
-        {
-            dismissCheckBox = new CheckBox
-            {
-                Content = L("다음 공지사항이 등록될 때까지 다시 보지 않기", "Do not show again until the next notice")
-            };
-            content.Children.Add(dismissCheckBox);
-        }
-
-        var dialog = new ContentDialog
-        {
-            XamlRoot = Root.XamlRoot,
-            Title = string.IsNullOrWhiteSpace(notice.Title) ? L("공지사항", "Notice") : notice.Title,
-            Content = content,
-            CloseButtonText = L("확인", "OK"),
-            DefaultButton = ContentDialogButton.Close
-        };
-
-        await dialog.ShowAsync();
-
-        // Suppression is saved only after the dialog closes and only if the box was ticked.
-        if (dismissCheckBox?.IsChecked == true)
-            SaveSuppressedNoticeId(notice.Id);
-    }
-
     private async Task ShowEmptyNoticeDialogAsync()
     {
         var dialog = new ContentDialog
@@ -277,6 +148,7 @@ public sealed partial class MainView
         Temperature,
         Tint,
         Texture,
+        Colorize,
         Reset
     }
 

@@ -15,7 +15,6 @@ using SixLabors.Fonts;
 using SixLabors.ImageSharp.PixelFormats;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
-using PhotoInfo = PhotoStudio.Models.PhotoInfo;
 
 namespace PhotoStudio.Views;
 
@@ -27,7 +26,7 @@ public sealed partial class MainView : Page
     /// </summary>
     private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
     {
-        var result = await updateLauncherService.CheckForUpdateAsync();
+        var result = await updateLauncherService.CheckForUpdateAsync(CancellationToken.None);
         if (!result.IsUpdateAvailable)
         {
             // If the service returns a message, that message replaces the up-to-date text, and the

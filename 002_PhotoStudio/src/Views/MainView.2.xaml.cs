@@ -421,16 +421,16 @@ public sealed partial class MainView : Page
     private void AddCheckedBatchMenuItems(IList<MenuFlyoutItemBase> items)
     {
         var adjust = new MenuFlyoutItem { Text = L("체크 항목 일괄 수정", "Adjust checked items") };
-        adjust.Click += BatchAdjustChecked_Click;
+        adjust.Click += ApplyCheckedAdjustmentsButton_Click;
 
         var filter = new MenuFlyoutItem { Text = L("체크 항목 필터 적용", "Apply filter to checked items") };
-        filter.Click += BatchFilterChecked_Click;
+        filter.Click += ApplyCheckedFilterButton_Click;
 
         var frame = new MenuFlyoutItem { Text = L("체크 항목 프레임 적용", "Apply frame to checked items") };
-        frame.Click += BatchFrameChecked_Click;
+        frame.Click += ApplyCheckedFrame_Click;
 
         var resize = new MenuFlyoutItem { Text = L("체크 항목 리사이즈", "Resize checked items") };
-        resize.Click += BatchResizeChecked_Click;
+        resize.Click += ApplyCheckedResize_Click;
 
         var rotateLeft = new MenuFlyoutItem { Text = L("체크 항목 왼쪽 90도", "Rotate checked items left 90 degrees") };
         rotateLeft.Click += BatchRotateLeftChecked_Click;

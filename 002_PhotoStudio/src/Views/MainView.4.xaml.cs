@@ -16,7 +16,6 @@ using Windows.Storage.Pickers;
 using Windows.UI;
 
 using PhotoStudio.Controls;
-using PhotoStudio.Core;
 using PhotoStudio.Models;
 using PhotoStudio.ViewModels;
 using PhotoStudio.Services;
@@ -594,56 +593,11 @@ public sealed partial class MainView : Page
         e.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Copy;
     }
 
-    /// <summary>
-    /// async void event handler: files are added one at a time in drop order, and non-file items
-    /// such as folders are skipped.
-    /// </summary>
-    private async void Root_Drop(object sender, DragEventArgs e)
-    {
-        if (!e.DataView.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.StorageItems))
-        {
-            return;
-        }
-
-        var items = await e.DataView.GetStorageItemsAsync();
-        foreach (var item in items.OfType<IStorageFile>())
-        {
-            await viewModel.AddPhotoFromPathAsync(item.Path);
-        }
-    }
-
     private void DarkModeMenuItem_Click(object sender, RoutedEventArgs e)
     {
         viewModel.IsDarkMode = !viewModel.IsDarkMode;
         Root.RequestedTheme = viewModel.IsDarkMode ? ElementTheme.Dark : ElementTheme.Light;
         UpdateDarkModeMenuItemText();
-    }
-
-    private async void CreatorInfo_Click(object sender, RoutedEventArgs e)
-    {
-        var dialog = new VersionDialog();
-        await dialog.ShowAsync();
-    }
-
-    private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
-    {
-        var dialog = new CheckUpdateDialog();
-        await dialog.ShowAsync();
-    }
-
-    private async void VersionInfo_Click(object sender, RoutedEventArgs e)
-    {
-        var build = new BuildInfo() { MessageUI = "Prod" };
-        var info = build.GetMessageInfo();
-        var dialog = new ContentDialog
-        {
-            Title = L("버전", "Version"),
-            Content = $"Version: {AppVersion.Version}\n{info?.DDayMessage ?? string.Empty}",
-            CloseButtonText = L("확인", "OK"),
-            XamlRoot = Content.XamlRoot
-        };
-
-        await dialog.ShowAsync();
     }
 
     private async void Support_Click(object sender, RoutedEventArgs e)
@@ -656,13 +610,6 @@ public sealed partial class MainView : Page
             XamlRoot = Content.XamlRoot
         };
 
-        await dialog.ShowAsync();
-    }
-
-    private async void ContactDeveloper_Click(object sender, RoutedEventArgs e)
-    {
-        var dialog = new ContactDeveloperDialog();
-        dialog.XamlRoot = Content.XamlRoot;
         await dialog.ShowAsync();
     }
 
@@ -708,7 +655,7 @@ public sealed partial class MainView : Page
         picker.FileTypeFilter.Add("*");
         // A WinUI 3 desktop picker must be bound to a window handle before it is shown; without a
         // main window this throws instead of opening an unowned picker.
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow ?? throw new InvalidOperationException("Main window is not initialized.")));
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(((App)Application.Current).MainWindow ?? throw new InvalidOperationException("Main window is not initialized.")));
         var folder = await picker.PickSingleFolderAsync();
         // Null when the user cancels the picker; callers then stop without exporting.
         return folder?.Path;

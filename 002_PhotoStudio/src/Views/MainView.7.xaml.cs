@@ -63,23 +63,4 @@ public sealed partial class MainView : Page
     /// ButtonWidth defaults to 72; only WhiteBalance overrides it, with 98.
     /// </summary>
     private sealed record AdjustmentDefinition(AdjustmentKind Kind, double ButtonWidth = 72);
-
-    /// <summary>
-    /// Holds one value per adjustment kind plus a filter index, so adding a kind to the definitions
-    /// means adding a field here too.
-    /// </summary>
-    private sealed record AdjustmentPreset(
-        string Name,
-        double Exposure,
-        double Contrast,
-        double Highlights,
-        double Shadows,
-        double WhiteBalance,
-        double Saturation,
-        double Sharpness,
-        double Vignette,
-        double Temperature,
-        double Tint,
-        double Texture,
-        int FilterIndex);
 }

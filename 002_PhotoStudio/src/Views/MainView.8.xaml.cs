@@ -23,7 +23,11 @@ public sealed partial class MainView : Page
         double Vignette,
         double Temperature,
         double Tint,
-        double Texture);
+        double Texture)
+    {
+        // The batch-adjust dialog's preset box shows the name.
+        public override string ToString() => Name;
+    }
 
     /// <summary>
     /// The image and the check box have no Grid.Row, so both sit in row 0 and the box overlays the

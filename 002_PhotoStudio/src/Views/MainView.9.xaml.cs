@@ -220,6 +220,8 @@ public sealed partial class MainView : Page
             // checked, its preview keeps the applied values. Otherwise the slider changes made
             // while the dialog was open were only a preview for that photo, and they are undone.
             var selectedWasChecked = selected is not null && viewModel.CheckedPhotos.Contains(selected);
+            // The dialog's sliders edit the selected photo's state, so its values are the batch.
+            CopyAdjustmentValues(viewModel.EditState, batchAdjustments);
             viewModel.ApplyCheckedAdjustments(batchAdjustments);
             // 선택하지 않은 사진이 체크됐던 경우에는 선택 중이던 프리뷰를 원래 상태로 복구한다.
             if (!selectedWasChecked) CopyAdjustmentValues(originalState, viewModel.EditState);

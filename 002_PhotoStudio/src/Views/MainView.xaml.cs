@@ -16,7 +16,6 @@ using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using ExifDirectory = MetadataExtractor.Directories.ExifSubIfdDirectory;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Windows.UI;
