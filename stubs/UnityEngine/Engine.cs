@@ -28,6 +28,8 @@ namespace StandIn
         /// <summary>The text the GUI showed in the last frame, labels as they are and buttons in [brackets].</summary>
         public static IReadOnlyList<string> Shown => shown;
         public static float FrameTime = 1f / 30;
+        /// <summary>True while a coroutine waits to go on.</summary>
+        public static bool Busy => waiting.Count > 0;
 
         internal static void Say(string line) => Out.WriteLine(line);
         internal static void Show(string text) { if (!string.IsNullOrEmpty(text) && !shown.Contains(text)) shown.Add(text); }
@@ -41,6 +43,8 @@ namespace StandIn
             return true;
         }
 
+        /// <summary>A texture's pixels, bottom row first.</summary>
+        public static Color32[] Pixels(Texture t) => t.pixels;
         public static void Screen(int width, int height) { UnityEngine.Screen.width = width; UnityEngine.Screen.height = height; }
         public static void Hold(KeyCode key) { if (Input.held.Add(key)) Input.down.Add(key); }
         public static void Release(KeyCode key) { if (Input.held.Remove(key)) Input.up.Add(key); }
