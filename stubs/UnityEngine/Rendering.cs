@@ -238,14 +238,15 @@ namespace UnityEngine
         // Nearest-pixel copy; the source is read at uv * scale + offset.
         internal static void Blit(Texture from, Texture to, Vector2 scale, Vector2 offset)
         {
-            if (from == to) return;
+            if (to is RenderTexture target) target.Create();
+            if (from == to || from.pixels.Length == 0) return;
             Color32[] source = (Color32[])from.pixels.Clone();
             for (int y = 0; y < to.height; y++)
                 for (int x = 0; x < to.width; x++)
                 {
                     int sx = Mathf.Clamp((int)(((x + 0.5f) / to.width * scale.x + offset.x) * from.width), 0, from.width - 1);
                     int sy = Mathf.Clamp((int)(((y + 0.5f) / to.height * scale.y + offset.y) * from.height), 0, from.height - 1);
-                    if (source.Length > 0) to.pixels[y * to.width + x] = source[sy * from.width + sx];
+                    to.pixels[y * to.width + x] = source[sy * from.width + sx];
                 }
         }
     }
@@ -306,7 +307,6 @@ namespace UnityEngine
     {
         public static void Blit(Texture source, RenderTexture dest)
         {
-            dest.Create();
             Texture.Blit(source, dest, new Vector2(1, 1), new Vector2(0, 0));
             RenderTexture.active = dest;
         }
