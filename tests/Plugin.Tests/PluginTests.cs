@@ -220,7 +220,7 @@ public class PluginTests
 
         g.Click("Everything back");
         Assert.True(Says("everything as it was"));
-        Assert.Equal((15, true, -1, -1, true, CameraClearFlags.Skybox, 1f),
+        Assert.Equal((15, true, -1, -1, true, CameraClearFlags.Depth, 1f),
             (tower.gameObject.layer, ocean.enabled, near.cullingMask, far.cullingMask, sky.enabled, far.clearFlags, Time.timeScale));
 
         g.Click("Only the air");
