@@ -32,7 +32,6 @@ public class EventVoid
     public void Add(OnEvent evt) => handlers.Add(evt);
     public void Remove(OnEvent evt) => handlers.Remove(evt);
     public void Fire() { foreach (OnEvent e in handlers.ToArray()) e(); }
-    public int Count => handlers.Count;
 }
 
 public class EventData<T>
@@ -42,7 +41,6 @@ public class EventData<T>
     public void Add(OnEvent evt) => handlers.Add(evt);
     public void Remove(OnEvent evt) => handlers.Remove(evt);
     public void Fire(T data) { foreach (OnEvent e in handlers.ToArray()) e(data); }
-    public int Count => handlers.Count;
 }
 
 public class EventData<T, U>
@@ -52,7 +50,6 @@ public class EventData<T, U>
     public void Add(OnEvent evt) => handlers.Add(evt);
     public void Remove(OnEvent evt) => handlers.Remove(evt);
     public void Fire(T a, U b) { foreach (OnEvent e in handlers.ToArray()) e(a, b); }
-    public int Count => handlers.Count;
 }
 
 public static class GameEvents

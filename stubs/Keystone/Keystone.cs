@@ -12,11 +12,9 @@ namespace Keystone
     public class Setting
     {
         public string Key { get; internal set; }
-        public string Label { get; internal set; }
         public event Action Changed;
         internal void Fire() => Changed?.Invoke();
         internal virtual void Parse(string text) { }
-        public virtual string Text => "";
     }
 
     public class Setting<T> : Setting
@@ -28,7 +26,6 @@ namespace Keystone
             set { if (EqualityComparer<T>.Default.Equals(this.value, value)) return; this.value = Clamp(value); Fire(); }
         }
         internal virtual T Clamp(T v) => v;
-        public override string Text => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public sealed class Choice : Setting<int>
@@ -40,7 +37,6 @@ namespace Keystone
             int i = Array.FindIndex(options, o => o.Equals(text, StringComparison.OrdinalIgnoreCase));
             Value = i >= 0 ? i : int.Parse(text);
         }
-        public override string Text => options[Value];
     }
 
     public sealed class Slider : Setting<float>
@@ -68,20 +64,18 @@ namespace Keystone
     {
         readonly List<Setting> settings = new List<Setting>();
         readonly Dictionary<string, string> kept = new Dictionary<string, string>();
-        internal readonly List<string> uses = new List<string>();
-        bool advanced;
         public string Name { get; internal set; }
         public Action Panel { get; set; }
         public IEnumerable<Setting> Settings => settings;
 
-        public void Uses(KeyCode key, bool withModifier, string what) => uses.Add((withModifier ? "modifier-" : "") + key + ": " + what);
+        public void Uses(KeyCode key, bool withModifier, string what) { }
         public void Heading(string text) { }
-        public void Advanced() => advanced = true;
-        public void Simple() => advanced = false;
+        public void Advanced() { }
+        public void Simple() { }
         public void Keep(string key, string value) => kept[key] = value;
         public string Kept(string key) => kept.TryGetValue(key, out string v) ? v : null;
 
-        T Add<T>(T s, string key, string label) where T : Setting { s.Key = key; s.Label = label + (advanced ? " (advanced)" : ""); settings.Add(s); return s; }
+        T Add<T>(T s, string key, string label) where T : Setting { s.Key = key; settings.Add(s); return s; }
 
         public Choice Choice(string key, string label, int value, string[] options, string help)
         {
