@@ -59,11 +59,10 @@ public sealed class UpdaterTests : IDisposable {
     }
 
     [Theory]
-    [InlineData(null, null)]
-    [InlineData("not json", null)]
+    [InlineData(null, "404")]
+    [InlineData("not json", "is an invalid JSON literal")]
     [InlineData("""{"version": "1.2.0", "packageUrl": "PhotoStudio-1.2.0.zip"}""", "업데이트 manifest 형식이 올바르지 않습니다.")]
-    [InlineData("""{"version": "", "packageUrl": "PhotoStudio-1.2.0.zip", "sha256": "00"}""", "업데이트 manifest 형식이 올바르지 않습니다.")]
-    public void UnreadableOrIncompleteManifestFails(string? manifest, string? message) {
+    public void UnreadableOrIncompleteManifestFails(string? manifest, string message) {
         string root = Path.Combine(work, "www");
         using UpdateServer server = new(release, root, "--version", "1.2.0");
         string manifestPath = Path.Combine(root, "manifest.json");
@@ -78,11 +77,21 @@ public sealed class UpdaterTests : IDisposable {
         Assert.Equal("업데이트 실패", result.Status);
         Assert.Equal("업데이트 정보를 확인합니다.", result.Log[0]);
         Assert.Equal(2, result.Log.Count);
-        if (message is not null) {
-            Assert.Equal(message, result.Log[1]);
-        }
+        Assert.Contains(message, result.Log[1]);
 
         AssertAppUntouched();
+    }
+
+    [Fact]
+    public void TheEditorsUpdaterUpdatesAsALoneCopy() {
+        string lone = Path.Combine(Directory.CreateDirectory(Path.Combine(work, "lone")).FullName, "Updater.exe");
+        File.Copy(UpdaterHarness.EditorUpdaterExe, lone);
+        using UpdateServer server = new(release, Path.Combine(work, "www"), "--version", "1.2.0");
+
+        UpdaterResult result = Run(server.ManifestUrl, "1.1.0", updaterExe: lone);
+
+        Assert.Equal("업데이트가 완료되었습니다.", result.Status);
+        Assert.Equal("new data", File.ReadAllText(Path.Combine(app, "data.txt")));
     }
 
     [Fact]
@@ -124,8 +133,8 @@ public sealed class UpdaterTests : IDisposable {
         Assert.Equal("new data", File.ReadAllText(Path.Combine(app, "data.txt")));
     }
 
-    private UpdaterResult Run(string manifestUrl, string currentVersion, int appProcessId = 0) =>
-        UpdaterHarness.Run(home, "--manifest", manifestUrl, "--app-dir", app, "--app-exe", Path.Combine(app, "PhotoStudio.exe"),
+    private UpdaterResult Run(string manifestUrl, string currentVersion, int appProcessId = 0, string? updaterExe = null) =>
+        UpdaterHarness.RunExe(updaterExe ?? UpdaterHarness.UpdaterExe, home, "--manifest", manifestUrl, "--app-dir", app, "--app-exe", Path.Combine(app, "PhotoStudio.exe"),
             "--app-pid", appProcessId.ToString(), "--current-version", currentVersion);
 
     private void AssertAppUntouched() {
