@@ -17,9 +17,12 @@ public sealed class AuthTests : IDisposable
     private readonly FolioServerStandIn server = new(0);
     private readonly HttpClient browser = new();
     private readonly FolioAuthClient client = new();
+    // The local application-data folder (where the session is kept) is a temp folder, not the user's.
+    private readonly string dataHome = Directory.CreateTempSubdirectory("auth-tests-").FullName;
 
     public AuthTests()
     {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         Environment.SetEnvironmentVariable("PHOTOSTUDIO_GOOGLE_AUTH_URL", google.AuthorizationUrl);
         Environment.SetEnvironmentVariable("PHOTOSTUDIO_GOOGLE_TOKEN_URL", google.TokenUrl);
         Environment.SetEnvironmentVariable("PHOTOSTUDIO_SERVER_URL", server.BaseUrl);
@@ -64,22 +67,21 @@ public sealed class AuthTests : IDisposable
     }
 
     [Fact]
-    public async Task DeleteAccount_ServerDeletes_LocalSessionGone()
+    public async Task DeleteAccount_AfterSigningInAgain_ServerDeletes_LocalSessionGone()
     {
-        var tokens = await SignInAsync();
-        // The session LoginAsync keeps after an accepted login (the licence stand-in accepts none).
-        var sessionPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PhotoStudio", "Session", "account.json");
+        // The session LoginAsync kept at an accepted login (the licence stand-in accepts none), its token expired since.
+        var sessionPath = Path.Combine(dataHome, "PhotoStudio", "Session", "account.json");
         Directory.CreateDirectory(Path.GetDirectoryName(sessionPath)!);
-        File.WriteAllText(sessionPath, JsonSerializer.Serialize(new AppAccount(tokens!.IdToken)));
+        File.WriteAllText(sessionPath, JsonSerializer.Serialize(new AppAccount("expired-token")));
 
-        var account = await client.LoadLocalSessionAsync();
-        var result = await client.DeleteAccountAsync(account!.AccessToken);
+        // As MainView's delete: EnsureAccessTokenAsync signs in again, then the server deletes, then the session goes.
+        var tokens = await SignInAsync();
+        var result = await client.DeleteAccountAsync(tokens!.IdToken);
         await client.DeleteLocalSessionAsync();
 
         Assert.True(result.Success);
         Assert.Equal("user@example.com 계정을 삭제했습니다.", result.Message);
-        Assert.Null(await client.LoadLocalSessionAsync());
+        Assert.False(File.Exists(sessionPath));
     }
 
     [Fact]
@@ -98,6 +100,7 @@ public sealed class AuthTests : IDisposable
         google.Dispose();
         server.Dispose();
         browser.Dispose();
+        Directory.Delete(dataHome, recursive: true);
     }
 }
 

@@ -67,14 +67,6 @@ public sealed class FolioAuthClient
             HttpMethod.Post, "api/account/delete", new AccountDeleteRequest(idToken), idToken, cancellationToken);
     }
 
-    public async Task<AppAccount?> LoadLocalSessionAsync()
-    {
-        var path = GetSessionPath();
-        return File.Exists(path)
-            ? JsonSerializer.Deserialize<AppAccount>(await File.ReadAllTextAsync(path), JsonOptions)
-            : null;
-    }
-
     public Task DeleteLocalSessionAsync()
     {
         // Windows throws for a missing folder, so a session never saved is checked for first.

@@ -37,16 +37,10 @@ public sealed partial class MainView : Page
             });
 
     /// <summary>
-    /// The account of the local session; without one the user signs in with Google again.
+    /// A fresh ID token: the user signs in with Google again (the one saved at login expires).
     /// </summary>
     private async Task<AppAccount> EnsureAccessTokenAsync()
     {
-        var account = await folioAuthClient.LoadLocalSessionAsync();
-        if (!string.IsNullOrWhiteSpace(account?.AccessToken))
-        {
-            return account;
-        }
-
         var tokens = await googleOAuthService.SignInAsync(CancellationToken.None)
             ?? throw new OperationCanceledException(L("로그인이 취소되었습니다.", "Sign-in was canceled."));
         return new AppAccount(tokens.IdToken);

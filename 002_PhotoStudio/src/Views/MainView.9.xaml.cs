@@ -153,6 +153,7 @@ public sealed partial class MainView : Page
             var name = presetNameBox.Text.Trim();
             if (string.IsNullOrWhiteSpace(name)) { presetNameStatusText.Text = L("필터 이름을 입력하세요.", "Enter a preset name."); return; }
             if (name.Length > 50) { presetNameStatusText.Text = L("필터 이름은 50자 이내로 입력하세요.", "Preset names must be 50 characters or fewer."); return; }
+            CopyAdjustmentValues(viewModel.EditState, batchAdjustments);
             var preset = CreateAdjustmentPreset(name, batchAdjustments);
             // The new preset is selected while the refresh flag is set. This keeps
             // SelectionChanged from reapplying the preset that was just saved.
