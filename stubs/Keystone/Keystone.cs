@@ -105,8 +105,13 @@ namespace Keystone
             return t;
         }
 
-        /// <summary>A setting changed as the player would in the window (key=value).</summary>
-        public void Set(string key, string value) => settings.First(s => s.Key == key).Parse(value);
+        /// <summary>A setting changed as the player would in the window (key=value); an unknown key or a value that doesn't parse is an ArgumentException.</summary>
+        public void Set(string key, string value)
+        {
+            Setting setting = settings.FirstOrDefault(s => s.Key == key) ?? throw new ArgumentException("no setting called \"" + key + "\"");
+            try { setting.Parse(value); }
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException) { throw new ArgumentException("\"" + value + "\" is no value for " + key); }
+        }
     }
 
     public static class Kit

@@ -69,6 +69,9 @@ namespace UnityEngine
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
+        // Not called by the plug-in: what transforms keep their rotations with, of unit length as in the engine.
+        internal Quaternion normalized { get { float m = (float)Math.Sqrt(x * x + y * y + z * z + w * w); return m > 1e-5f ? new Quaternion(x / m, y / m, z / m, w / m) : identity; } }
+
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             Vector3 f = forward.normalized;

@@ -180,7 +180,8 @@ namespace UnityEngine
         Transform above;
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        Quaternion turn = Quaternion.identity;
+        public Quaternion localRotation { get => turn; set => turn = value.normalized; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent => above;

@@ -135,18 +135,31 @@ public class PluginTests
         Assert.Equal(3, Image.Identify(Newest(g, ".png")).PixelType.BitsPerPixel / 8);
     }
 
-    [Fact]
-    public void TheTurntableLoopWritesA36FrameGif()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TheTurntableLoopWritesA36FrameGif(bool flight)
     {
-        var g = Fresh();
+        var g = Fresh(flight);
         g.Run("set:turntable=true");
         g.Run("alt+p");
         g.Click("Turntable loop");
         using var gif = Image.Load<Rgba32>(Newest(g, ".gif"));
         Assert.Equal((36, 320, 180), (gif.Frames.Count, gif.Width, gif.Height));
         Assert.Equal(new Rgba32(128, 128, 128), gif.Frames[9][160, 90]);
+        Assert.All(gif.Frames.Cast<ImageFrame<Rgba32>>(), f => Assert.Contains(Enumerable.Range(0, 320 * 180), i => f[i % 320, i / 320] == new Rgba32(128, 128, 128)));
         Assert.True(Studio.Turning);
         Assert.True(Says("Saved: Kerbal X - turntable - "));
+    }
+
+    [Theory]
+    [InlineData("set:nosuch=1")]
+    [InlineData("set:size=huge")]
+    [InlineData("alt+foo")]
+    public void AMistypedStepIsRefused(string step)
+    {
+        var g = Fresh();
+        Assert.Throws<ArgumentException>(() => g.Run(step));
     }
 
     [Theory]
