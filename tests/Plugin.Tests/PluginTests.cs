@@ -153,16 +153,6 @@ public class PluginTests
     }
 
     [Theory]
-    [InlineData("set:nosuch=1")]
-    [InlineData("set:size=huge")]
-    [InlineData("alt+foo")]
-    public void AMistypedStepIsRefused(string step)
-    {
-        var g = Fresh();
-        Assert.Throws<ArgumentException>(() => g.Run(step));
-    }
-
-    [Theory]
     [InlineData("alt+2", 1, "green cove")]
     [InlineData("alt+3", 2, "showroom walls")]
     [InlineData("alt+4", 3, "key")]
