@@ -12,7 +12,7 @@ namespace PhotoStudio.Services;
 
 /// <summary>
 /// The signed-in account kept on this machine; AccessToken is the Google ID token the server
-/// accepted at login.
+/// accepted at login (or, to delete the account, one from signing in again).
 /// </summary>
 public sealed record AppAccount(
     [property: JsonPropertyName("accessToken")] string AccessToken
