@@ -466,7 +466,7 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private static void CopyAdjustments(EditState source, EditState target)
+    internal static void CopyAdjustments(EditState source, EditState target)
     {
         target.Brightness = source.Brightness;
         target.Contrast = source.Contrast;

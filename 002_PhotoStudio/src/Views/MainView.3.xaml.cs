@@ -205,20 +205,8 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.Page
         string.Equals(name.Trim(), "기본값", StringComparison.CurrentCultureIgnoreCase)
         || string.Equals(name.Trim(), "Default", StringComparison.CurrentCultureIgnoreCase);
 
-    private static void CopyAdjustmentValues(EditState source, EditState target)
-    {
-        target.Brightness = source.Brightness;
-        target.Contrast = source.Contrast;
-        target.Highlights = source.Highlights;
-        target.Shadows = source.Shadows;
-        target.WhiteBalance = source.WhiteBalance;
-        target.Saturation = source.Saturation;
-        target.Sharpness = source.Sharpness;
-        target.Vignette = source.Vignette;
-        target.Temperature = source.Temperature;
-        target.Tint = source.Tint;
-        target.Texture = source.Texture;
-    }
+    private static void CopyAdjustmentValues(EditState source, EditState target) =>
+        MainViewModel.CopyAdjustments(source, target);
 
     /// <summary>
     /// Clamps every value, so a hand-edited or outdated preset file can't push state outside the
