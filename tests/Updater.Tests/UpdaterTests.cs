@@ -30,10 +30,11 @@ public sealed class UpdaterTests : IDisposable {
 
         UpdaterResult result = Run(server.ManifestUrl, "1.1.0", running.Id);
 
-        Assert.Equal("업데이트가 완료되었습니다.", result.Status);
+        // The log first: on a failure its last line says why.
         Assert.Equal([
             "업데이트 정보를 확인합니다.", "서버 버전: 1.2.0", "현재 버전: 1.1.0", "업데이트 파일 다운로드 완료", "업데이트 파일 검증 완료",
             "압축 해제 완료", "파일 교체 완료", "설치 정보 갱신 완료", "PhotoStudio를 다시 실행했습니다."], result.Log);
+        Assert.Equal("업데이트가 완료되었습니다.", result.Status);
         Assert.Equal(0, result.ExitCode);
         Assert.True(running.HasExited);
         Assert.Equal(File.ReadAllBytes(UpdaterHarness.AppStandIn), File.ReadAllBytes(Path.Combine(app, "PhotoStudio.exe")));
