@@ -111,14 +111,15 @@ namespace PhotoStudio
             // Like Lens, this only records, so it must be called before the transform is moved or
             // reparented.
             Transform parent = thing.parent;
+            bool atRoot = parent == null;
             Vector3 at = thing.localPosition;
             Quaternion turned = thing.localRotation;
             Add(delegate {
                 if (thing == null) return;
                 // worldPositionStays false applies the stored local values in the original
-                // parent's space; if that parent is gone, they are applied under whatever parent
-                // the transform has now.
-                if (parent != null && thing.parent != parent) thing.SetParent(parent, false);
+                // parent's space (the scene root's, if it had none); if that parent is gone, they
+                // are applied under whatever parent the transform has now.
+                if ((atRoot || parent != null) && thing.parent != parent) thing.SetParent(parent, false);
                 thing.localPosition = at; thing.localRotation = turned;
             });
         }

@@ -275,6 +275,9 @@ public class PluginTests
         ledger.NoGlow(mine);
         ledger.NoGlow(theirs);
         ledger.Mask(gone, 8);
+        Transform loose = new GameObject("loose").transform;    // at the scene root
+        ledger.Place(loose);
+        loose.SetParent(new GameObject("studio").transform, false);
         Object.Destroy(gone.gameObject);
         Engine.Frame();
         theirs.highlightType = Part.HighlightType.AlwaysOn;     // someone else's since
@@ -282,6 +285,7 @@ public class PluginTests
         ledger.Restore();
         Assert.Equal(new[] { 3, 1 }, order);
         Assert.Equal(1, camera.cullingMask);
+        Assert.Null(loose.parent);
         Assert.Equal((Part.HighlightType.OnMouseOver, Part.HighlightType.AlwaysOn), (mine.highlightType, theirs.highlightType));
         Assert.Equal(0, ledger.Count);
     }

@@ -65,15 +65,24 @@ public sealed class UpdateLauncherService
 
         // The updater runs from a temp copy, so the files in the app directory that it may replace
         // are not locked by the running updater.
-        var updaterLaunchPath = CreateUpdaterLaunchCopy(updaterPath);
-
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        try
         {
-            FileName = updaterLaunchPath,
-            Arguments = arguments,
-            UseShellExecute = true,
-            WorkingDirectory = Path.GetDirectoryName(updaterLaunchPath) ?? appDirectory
-        });
+            var updaterLaunchPath = CreateUpdaterLaunchCopy(updaterPath);
+
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = updaterLaunchPath,
+                Arguments = arguments,
+                UseShellExecute = true,
+                WorkingDirectory = Path.GetDirectoryName(updaterLaunchPath) ?? appDirectory
+            });
+        }
+        catch (Exception ex)
+        {
+            // A failed temp copy or a declined elevation prompt is reported, not thrown.
+            message = $"업데이트 프로그램을 실행할 수 없습니다: {ex.Message}";
+            return false;
+        }
 
         message = "업데이트 프로그램을 실행했습니다.";
         return true;

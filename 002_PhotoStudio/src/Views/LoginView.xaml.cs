@@ -228,6 +228,7 @@ Google 로그인 과정에서는 이용자가 Google 계정을 통해 인증을 
             try
             {
                 var googleToken = await googleOAuthService.SignInAsync(cts.Token);
+                if (cts.IsCancellationRequested) return;
                 // A null token from the Google step means the user closed or abandoned the
                 // sign-in, which is reported as a cancellation rather than an error.
                 if (googleToken is null)
@@ -240,6 +241,9 @@ Google 로그인 과정에서는 이용자가 Google 계정을 통해 인증을 
                 // changes between the Google step and the server step.
                 StatusText.Text = "서버에서 계정을 확인하는 중입니다.";
                 var login = await folioAuthClient.LoginAsync(googleToken.IdToken, cts.Token);
+                // A sign-out or unload during the awaits cancelled (and may have disposed) this
+                // attempt's source; its late result must not reopen the session.
+                if (cts.IsCancellationRequested) return;
                 if (!login.IsAuthenticated)
                 {
                     // The server's own message is shown when it has one, and a generic failure
@@ -261,6 +265,10 @@ Google 로그인 과정에서는 이용자가 Google 계정을 통해 인증을 
                 // so a handler that swaps views sees a settled page.
                 SetBusy(false, string.Empty);
                 LoginSucceeded?.Invoke(this, login);
+            }
+            catch (OperationCanceledException) when (cts.IsCancellationRequested)
+            {
+                // Cancelled by a newer attempt, ResetAfterSignOut or leaving the page; the screen is theirs.
             }
             catch (Exception ex)
             {

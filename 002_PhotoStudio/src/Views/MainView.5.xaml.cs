@@ -431,7 +431,9 @@ public sealed partial class MainView : Page
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                var thumbnailBytes = CreateThumbnailBytes(photo.Path, cancellationToken);
+                // Decoding, resizing and encoding run off the UI thread, so the workers overlap and
+                // the window stays responsive; the BitmapImage is made back on the UI thread.
+                var thumbnailBytes = await Task.Run(() => CreateThumbnailBytes(photo.Path, cancellationToken), cancellationToken);
                 var thumbnail = new BitmapImage
                 {
                     DecodePixelWidth = 260

@@ -135,10 +135,8 @@ public sealed partial class MainView : Page
             if (isRefreshingPresetBox || presetBox.SelectedItem is not AdjustmentPreset preset) return;
             SetBatchAdjustments(batchAdjustments, preset);
             SyncControls(activeDialogKind);
-            // A loaded preset is written to the checked photos right away, before Apply is
-            // pressed. Cancel restores only the selected photo's edit state; the checked photos
-            // keep the preset.
-            viewModel.ApplyCheckedAdjustments(batchAdjustments);
+            // A loaded preset is only shown on the selected photo; the checked photos get it when
+            // Apply is pressed, and Cancel puts the selected photo's edit state back.
             QueuePreviewRender();
             presetNameBox.Text = preset.Name;
             presetStatusText.Text = L($"필터를 불러왔습니다: {preset.Name}", $"Loaded preset: {preset.Name}");

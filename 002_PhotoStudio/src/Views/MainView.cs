@@ -129,9 +129,9 @@ public sealed partial class MainView : Page
             ValidationMode = NumberBoxValidationMode.InvalidInputOverwritten,
             Width = 96
         };
-        // A number-box edit drives both the working copy and the live EditState. The slider is
-        // moved with isSyncingDialogSlider set, so the slider handler mirrors the value back but
-        // does not apply it a second time.
+        // A number-box edit moves the slider, and the slider's handler applies the value as a
+        // slider move would: to the working copy and the dialog preview in batch mode, and to the
+        // dialog's own photo, with a rerender and save, otherwise.
         valueNumberBox.ValueChanged += (box, e) => {
             // An emptied box reports NaN. It is ignored so the value is not clamped to the minimum
             // or written into the state.
@@ -139,11 +139,7 @@ public sealed partial class MainView : Page
             // Clamp to the slider's current range, which is the active kind's range. For example,
             // 150 typed into a 0–100 range becomes 100.
             var clampedValue = Math.Clamp(e.NewValue, valueSlider.Minimum, valueSlider.Maximum);
-            isSyncingDialogSlider = true;
-            try { valueSlider.Value = clampedValue; }
-            finally { isSyncingDialogSlider = false; }
-            ApplyAdjustmentValue(batchAdjustments, activeDialogKind, clampedValue);
-            ApplyAdjustmentValue(viewModel.EditState, activeDialogKind, clampedValue);
+            valueSlider.Value = clampedValue;
         };
 
         // Updates the box without its ValueChanged handler writing the value back into the states.
@@ -416,13 +412,12 @@ public sealed partial class MainView : Page
 
         if (applyBatch)
         {
-            // Shared finish path for batch mode. A null state means discard: only the preview is
-            // rerendered. A non-null state copies the adjustments to every photo in the set.
+            // Shared finish path for batch mode. A null state means discard: the state from the
+            // dialog's opening comes back and the preview is rerendered. A non-null state copies
+            // the adjustments to every photo in the set.
             async Task ApplySelectedPhotoAdjustmentsAsync(EditState? appliedState)
             {
-                // This runs even on discard, so the view model takes the dialog's values in both
-                // paths. The cancel path still assigns them.
-                viewModel.EditState = CloneEditState(batchAdjustments);
+                viewModel.EditState = CloneEditState(appliedState ?? previousAdjustments);
                 viewModel.HasUnsavedAdjustments = HasAdjustments(viewModel.EditState);
                 if (appliedState is null)
                 {
@@ -457,7 +452,7 @@ public sealed partial class MainView : Page
             };
             dialog.PrimaryButtonClick += (_, _) =>
                 _ = ApplySelectedPhotoAdjustmentsAsync(batchAdjustments);
-            dialog.SecondaryButtonClick += (_, _) =>
+            dialog.CloseButtonClick += (_, _) =>
                 _ = ApplySelectedPhotoAdjustmentsAsync(null);
             // async void is used because it runs as a fire-and-forget accelerator handler. The
             // dialog is hidden only after the discard path finishes.
@@ -482,7 +477,8 @@ public sealed partial class MainView : Page
                 dialog.Hide();
             }
             // Dialog shortcuts: Enter applies to all photos and closes; each other key jumps to a
-            // fixed kind. The kind paired with Enter is never read because isValue returns first.
+            // fixed kind, except that arrow keys stay with a focused slider or number box. The kind
+            // paired with Enter is never read because isValue returns first.
             foreach (var (key, kind, isValue) in new[]
             {
                 (global::Windows.System.VirtualKey.Enter, default(AdjustmentKind), true),
@@ -501,6 +497,8 @@ public sealed partial class MainView : Page
                 var accelerator = new KeyboardAccelerator { Key = key };
                 accelerator.Invoked += (_, args) =>
                 {
+                    if (key is global::Windows.System.VirtualKey.Left or global::Windows.System.VirtualKey.Up or global::Windows.System.VirtualKey.Right or global::Windows.System.VirtualKey.Down
+                        && FocusManager.GetFocusedElement(dialog.XamlRoot) is Slider or TextBox) return;
                     args.Handled = true;
                     if (isValue) { ApplyByKeyboard(); return; }
                     // Focus moves to the slider so arrow keys can go on adjusting the chosen kind.
@@ -524,6 +522,7 @@ public sealed partial class MainView : Page
         {
             var defaultState = new EditState();
             viewModel.EditState = defaultState;
+            batchAdjustments = CloneEditState(defaultState);
             viewModel.SaveCurrentPhotoAdjustments(isExplicitlyAdjusted: false);
             viewModel.ResetAdjustmentUi();
             filmstripController.InvalidateThumbnails();
