@@ -201,7 +201,8 @@ internal sealed class UpdateForm : Form {
                 process.Kill(entireProcessTree: false);
                 await process.WaitForExitAsync();
             }
-        } catch (ArgumentException) {
+        } catch (Exception exception) when (exception is ArgumentException or InvalidOperationException) {
+            // The app is gone: not running at all, or it exited between the calls above.
         }
     }
 
