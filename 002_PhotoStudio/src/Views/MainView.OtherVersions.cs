@@ -11,7 +11,7 @@ namespace PhotoStudio.Views;
 
 public sealed partial class MainView : Page
 {
-    // From MainView.3.xaml.cs
+    // From MainView.PresetsAndIcons.xaml.cs
     private async void ClearLoadedPhotos_Click(object sender, RoutedEventArgs e)
     {
         viewModel.ClearPhotoList();
@@ -442,7 +442,7 @@ public sealed partial class MainView : Page
         }
     }
 
-    // From MainView.4.xaml.cs
+    // From MainView.AdjustmentPanel.xaml.cs
     private async void CreatorInfo_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new VersionDialog();
@@ -471,7 +471,7 @@ public sealed partial class MainView : Page
         await dialog.ShowAsync();
     }
 
-    // From MainView.7.xaml.cs
+    // From MainView.AdjustmentDefinitions.xaml.cs
     /// <summary>
     /// Holds one value per adjustment kind plus a filter index, so adding a kind to the definitions
     /// means adding a field here too.
@@ -491,7 +491,7 @@ public sealed partial class MainView : Page
         double Texture,
         int FilterIndex);
 
-    // From MainView.12.xaml.cs
+    // From MainView.Dialogs.xaml.cs
     private async Task UpdatePreviewImageAsync(CancellationToken cancellationToken = default)
     {
         var photo = viewModel.SelectedPhoto;
