@@ -148,11 +148,10 @@ namespace PhotoStudio
                     // The kept thing and everything below it stay, including renderers moved onto
                     // Parts by Alone.
                     if (only != null && Under(r.transform, only)) continue;
-                    var mm = r.sharedMaterial;
                     // Volumetric and cloud shaders are left on in every mode.
-                    if (mm != null && mm.shader != null
-                        && (mm.shader.name.IndexOf("Volum", StringComparison.OrdinalIgnoreCase) >= 0
-                            || mm.shader.name.IndexOf("Cloud", StringComparison.OrdinalIgnoreCase) >= 0)) continue;
+                    if (m != null && m.shader != null
+                        && (m.shader.name.IndexOf("Volum", StringComparison.OrdinalIgnoreCase) >= 0
+                            || m.shader.name.IndexOf("Cloud", StringComparison.OrdinalIgnoreCase) >= 0)) continue;
                     r.enabled = false;
                     hidden.Add(r);
                 }
@@ -183,8 +182,8 @@ namespace PhotoStudio
         {
             // Distances are measured from the flight camera if there is one, else the main camera,
             // else the world origin.
-            Camera l = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : Camera.main;
-            Vector3 from = l != null ? l.transform.position : Vector3.zero;
+            Camera cam = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : Camera.main;
+            Vector3 from = cam != null ? cam.transform.position : Vector3.zero;
             var all = new List<Thing>();
             if (HighLogic.LoadedSceneIsFlight)
                 foreach (var v in FlightGlobals.VesselsLoaded)
@@ -202,8 +201,7 @@ namespace PhotoStudio
                 // The building's box is the union of its enabled renderers' bounds, starting from
                 // the first one rather than an empty box at the origin.
                 var bb = new Bounds(); bool seen = false;
-                var rs = b.GetComponentsInChildren<Renderer>();
-                foreach (var r in rs)
+                foreach (var r in b.GetComponentsInChildren<Renderer>())
                 {
                     if (r == null || !r.enabled) continue;
                     if (!seen) { bb = r.bounds; seen = true; }
@@ -232,8 +230,8 @@ namespace PhotoStudio
             // A null word is treated as empty, and an empty word groups renderers by their
             // hierarchy root instead of by name.
             word = (word ?? "").Trim();
-            Camera l = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : Camera.main;
-            Vector3 from = l != null ? l.transform.position : Vector3.zero;
+            Camera cam = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : Camera.main;
+            Vector3 from = cam != null ? cam.transform.position : Vector3.zero;
 
             var boxes = new Dictionary<Transform, Bounds>();
             foreach (var r in UnityEngine.Object.FindObjectsOfType<Renderer>())
@@ -259,9 +257,8 @@ namespace PhotoStudio
             var list = new List<KeyValuePair<Transform, Bounds>>(boxes);
             list.Sort((a, b) => (a.Value.center - from).sqrMagnitude.CompareTo((b.Value.center - from).sqrMagnitude));
 
-            int n = list.Count;
             // The count in the heading is every group found, although at most 24 lines follow.
-            var sb = new System.Text.StringBuilder(n + " things" + (word.Length > 0 ? " named like '" + word + "'" : "") + ", nearest first:\n");
+            var sb = new System.Text.StringBuilder(list.Count + " things" + (word.Length > 0 ? " named like '" + word + "'" : "") + ", nearest first:\n");
             Vessel v = HighLogic.LoadedSceneIsFlight ? FlightGlobals.ActiveVessel : null;
             // Away from the middle of the body, and round it: up the radius, east
             // across the body's axis and north across that.
@@ -284,7 +281,7 @@ namespace PhotoStudio
                 {
                     // Double precision is used for the offset, which is then projected onto each
                     // of the three axes.
-                    Vector3d r = (Vector3d)b.center - (Vector3d)v.CoMD;
+                    Vector3d r = (Vector3d)b.center - v.CoMD;
                     sb.Append("east ").Append(Vector3d.Dot(r, east).ToString("F0"))
                       .Append(" north ").Append(Vector3d.Dot(r, north).ToString("F0"))
                       .Append(" up ").Append(Vector3d.Dot(r, up).ToString("F0")).Append(" | ");
@@ -446,20 +443,20 @@ namespace PhotoStudio
             }
 
             // The scene's camera that draws first.
-            Camera last = null;
+            Camera first = null;
             // Among scene cameras that were originally on, the one with the lowest depth draws
             // first, and it takes the backdrop.
             foreach (var e in eyes)
                 if (e.cam != null && e.on && Local(e.cam))
-                    if (last == null || e.cam.depth < last.depth) last = e.cam;
-            if (last == null) return "no camera of the scene's to give a backdrop";
+                    if (first == null || e.cam.depth < first.depth) first = e.cam;
+            if (first == null) return "no camera of the scene's to give a backdrop";
 
             int off = 0;
             // Any other originally-enabled camera drawing even earlier onto the screen is switched
             // off; for example, with the scene camera at depth 0 and others at -1 and -2, both are
             // switched off and off is 2, while cameras drawing into a texture keep running.
             foreach (var e in eyes)
-                if (e.cam != null && e.on && e.cam.depth < last.depth && e.cam.targetTexture == null)
+                if (e.cam != null && e.on && e.cam.depth < first.depth && e.cam.targetTexture == null)
                 {
                     e.cam.enabled = false;
                     off++;
@@ -467,9 +464,9 @@ namespace PhotoStudio
 
             // A solid colour clear replaces whatever those switched-off cameras used to draw
             // behind the scene.
-            last.clearFlags = CameraClearFlags.SolidColor;
-            last.backgroundColor = c;
-            return "a backdrop of " + colour + " behind " + last.name + "; " + off + " cameras of the sky switched off";
+            first.clearFlags = CameraClearFlags.SolidColor;
+            first.backgroundColor = c;
+            return "a backdrop of " + colour + " behind " + first.name + "; " + off + " cameras of the sky switched off";
         }
 
         /// <summary>

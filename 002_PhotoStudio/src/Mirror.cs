@@ -55,8 +55,7 @@ namespace PhotoStudio
             refl.m10 = -2f * n.y * n.x;     refl.m11 = 1f - 2f * n.y * n.y; refl.m12 = -2f * n.y * n.z;  refl.m13 = -2f * d * n.y;
             refl.m20 = -2f * n.z * n.x;     refl.m21 = -2f * n.z * n.y;  refl.m22 = 1f - 2f * n.z * n.z;  refl.m23 = -2f * d * n.z;
 
-            Vector3 p = Eye.transform.position;
-            transform.position = refl.MultiplyPoint(p);
+            transform.position = refl.MultiplyPoint(Eye.transform.position);
 
             Vector3 fwd = Eye.transform.forward;
             Vector3 up = Eye.transform.up;
@@ -67,11 +66,11 @@ namespace PhotoStudio
             own.worldToCameraMatrix = Eye.worldToCameraMatrix * refl;
 
             // Clip out everything below the floor.
-            Matrix4x4 w2 = own.worldToCameraMatrix;
+            Matrix4x4 worldToCamera = own.worldToCameraMatrix;
             // The clip point is lifted 0.004 along n, and the plane goes into camera space as
             // (normal, -dot(point, normal)) for the oblique projection.
-            Vector3 camPos = w2.MultiplyPoint(Floor + n * 0.004f);
-            Vector3 camNor = w2.MultiplyVector(n).normalized;
+            Vector3 camPos = worldToCamera.MultiplyPoint(Floor + n * 0.004f);
+            Vector3 camNor = worldToCamera.MultiplyVector(n).normalized;
             own.projectionMatrix = Eye.CalculateObliqueMatrix(
                 new Vector4(camNor.x, camNor.y, camNor.z, -Vector3.Dot(camPos, camNor)));
         }

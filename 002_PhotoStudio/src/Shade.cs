@@ -186,9 +186,9 @@ namespace PhotoStudio
             }
             // Hits from RaycastNonAlloc come unsorted, so the nearest one not in the ignored set
             // is searched for.
-            int hit = Physics.RaycastNonAlloc(from, way, hits, reach + Under, 1, QueryTriggerInteraction.Ignore);
+            int hitCount = Physics.RaycastNonAlloc(from, way, hits, reach + Under, 1, QueryTriggerInteraction.Ignore);
             float nearest = -1F;
-            for (int spot = 0; spot < hit; spot++)
+            for (int spot = 0; spot < hitCount; spot++)
             {
                 if (ignored.Contains(hits[spot].collider)) continue;
                 if (nearest < 0F || hits[spot].distance < nearest) nearest = hits[spot].distance;

@@ -546,9 +546,9 @@ namespace PhotoStudio
                 scene.Add(delegate { if (UIMasterController.Instance != null && UIMasterController.Instance.IsUIShowing == false) { GameEvents.onShowUI.Fire(); } });
             }
             root = new GameObject("Photo Studio");
-            GameObject backup = new GameObject("Photo Studio backdrop camera");
-            backup.transform.SetParent(root.transform, false);
-            Back = backup.AddComponent<Camera>();
+            GameObject backObject = new GameObject("Photo Studio backdrop camera");
+            backObject.transform.SetParent(root.transform, false);
+            Back = backObject.AddComponent<Camera>();
             Back.depth = Eye.depth - 0.5f;   // drawn before the eye, so what it draws comes out behind
             // A solid background and an empty culling mask mean this camera draws only its
             // background colour and command buffers; the showroom widens the mask.
@@ -561,15 +561,15 @@ namespace PhotoStudio
             // BeforeForwardOpaque command buffer.
             Back.renderingPath = RenderingPath.Forward;
             Back.nearClipPlane = Eye.nearClipPlane;
-            mirror = backup.AddComponent<Mirror>();
+            mirror = backObject.AddComponent<Mirror>();
             mirror.Eye = Eye;
             // The starting heading keeps the camera on the side it is already on. Example: an eye
-            // 10 m along −z from the craft's mid-height axis gives called = (0, y, 10) and
+            // 10 m along −z from the craft's mid-height axis gives toAxis = (0, y, 10) and
             // atan2(0, 10) = 0°; an eye on the +x side gives −90°, and Place puts the camera back
             // on that same side.
             Vector3 axis = foot + Up * (0.5f * tall);
-            Vector3 called = Quaternion.Inverse(frame) * (axis - Eye.transform.position);
-            heading = called.sqrMagnitude > 0.01f ? Mathf.Atan2(called.x, called.z) * Mathf.Rad2Deg : 0;
+            Vector3 toAxis = Quaternion.Inverse(frame) * (axis - Eye.transform.position);
+            heading = toAxis.sqrMagnitude > 0.01f ? Mathf.Atan2(toAxis.x, toAxis.z) * Mathf.Rad2Deg : 0;
             Build(Kind);
             Frame(true);
             // The eased values start at the targets so the first Place does not swing the camera
@@ -661,12 +661,12 @@ namespace PhotoStudio
         // The craft's bounds in the set's frame, leaving out launch clamps.
         private bool Measure()
         {
-            List<Part> of = CraftParts;
-            if (of == null) { return false; }
+            List<Part> parts = CraftParts;
+            if (parts == null) { return false; }
             bool any = false;
             Bounds box = new Bounds();
             Quaternion undone = Quaternion.Inverse(frame);
-            foreach (Part part in of)
+            foreach (Part part in parts)
             {
                 if (part == null) { continue; }
                 if (part.Modules.GetModule<LaunchClamp>() != null) { continue; }
@@ -727,9 +727,9 @@ namespace PhotoStudio
         /// </summary>
         private void HideClamps()
         {
-            List<Part> of = CraftParts;
-            if (of == null) { return; }
-            foreach (Part part in of)
+            List<Part> parts = CraftParts;
+            if (parts == null) { return; }
+            foreach (Part part in parts)
             {
                 if (part == null || part.Modules.GetModule<LaunchClamp>() == null) { continue; }
                 foreach (Renderer rend in part.GetComponentsInChildren<Renderer>(true)) { scene.Hide(rend); }
@@ -821,11 +821,11 @@ namespace PhotoStudio
         }
 
         // A lighting value, overridden by a knob of that name if one is set.
-        internal static float K(string name, float made)
+        internal static float K(string name, float builtIn)
         {
-            float set;
-            if (!Knobs.TryGetValue(name, out set)) { return made; }
-            return set;
+            float knob;
+            if (!Knobs.TryGetValue(name, out knob)) { return builtIn; }
+            return knob;
         }
 
         /// <summary>
@@ -905,13 +905,13 @@ namespace PhotoStudio
             Shadow(Studio.ShadowStrength);
             if (Studio.LightLook == 0)
             {
-                Vector3 kept = new Vector3(-0.55f, 0.62f, -0.56f);
-                Lamp("key", kept, K("w.key", 1), true);
+                Vector3 keyFrom = new Vector3(-0.55f, 0.62f, -0.56f);
+                Lamp("key", keyFrom, K("w.key", 1), true);
                 Lamp("fill", new Vector3(0.8f, 0.3f, -0.52f), K("w.fill", 0.18f), false);
                 Lamp("top", new Vector3(0, 1f, 0.15f), K("w.top", 0.2f), false);
                 Lamp("rim left", new Vector3(-0.6f, 0.45f, 0.66f), K("w.rim", 0.18f), false);
                 Lamp("rim right", new Vector3(0.6f, 0.45f, 0.66f), K("w.rim", 0.18f), false);
-                Surround(K("w.all", 0.34f), K("w.above", 0.2f), K("w.below", 0.3f), Lobe(kept, K("w.lobe", 0.22f)));
+                Surround(K("w.all", 0.34f), K("w.above", 0.2f), K("w.below", 0.3f), Lobe(keyFrom, K("w.lobe", 0.22f)));
             }
             else Looked(0.3f);
             if (!ProcessWhite)
@@ -933,13 +933,13 @@ namespace PhotoStudio
             screenPaint = Workshop.Flat(built, Workshop.Solid(built, Color.white), screen, "green");
             backdrop.Add(Workshop.Piece("green cove", set, wall, screenPaint, SetLayer).GetComponent<Renderer>());
             Back.backgroundColor = screen;
-            Vector3 kept = new Vector3(-0.55f, 0.62f, -0.56f);
-            Lamp("key", kept, K("g.key", 0.9f), true);
+            Vector3 keyFrom = new Vector3(-0.55f, 0.62f, -0.56f);
+            Lamp("key", keyFrom, K("g.key", 0.9f), true);
             Lamp("fill", new Vector3(0.8f, 0.3f, -0.52f), K("g.fill", 0.3f), false);
             Lamp("top", new Vector3(0, 1f, 0.1f), K("g.top", 0.15f), false);
             Lamp("rim left", new Vector3(-0.62f, 0.42f, 0.66f), K("g.rim", 0.65f), false);
             Lamp("rim right", new Vector3(0.62f, 0.42f, 0.66f), K("g.rim", 0.65f), false);
-            Surround(K("g.all", 0.3f), K("g.above", 0.12f), K("g.below", 0.04f), Lobe(kept, K("g.lobe", 0.18f)));
+            Surround(K("g.all", 0.3f), K("g.above", 0.12f), K("g.below", 0.04f), Lobe(keyFrom, K("g.lobe", 0.18f)));
             Unprocessed();
         }
 
@@ -956,13 +956,13 @@ namespace PhotoStudio
             Shadow(Studio.ShadowStrength);
             if (Studio.LightLook == 0)
             {
-                Vector3 kept = new Vector3(-0.55f, 0.62f, -0.56f);
-                Lamp("key", kept, K("p.key", 1), true);
+                Vector3 keyFrom = new Vector3(-0.55f, 0.62f, -0.56f);
+                Lamp("key", keyFrom, K("p.key", 1), true);
                 Lamp("fill", new Vector3(0.8f, 0.3f, -0.52f), K("p.fill", 0.22f), false);
                 Lamp("top", new Vector3(0, 1f, 0.15f), K("p.top", 0.15f), false);
                 Lamp("rim left", new Vector3(-0.6f, 0.45f, 0.66f), K("p.rim", 0.22f), false);
                 Lamp("rim right", new Vector3(0.6f, 0.45f, 0.66f), K("p.rim", 0.22f), false);
-                Surround(K("p.all", 0.32f), K("p.above", 0.18f), K("p.below", 0.08f), Lobe(kept, K("p.lobe", 0.2f)));
+                Surround(K("p.all", 0.32f), K("p.above", 0.18f), K("p.below", 0.08f), Lobe(keyFrom, K("p.lobe", 0.2f)));
             }
             else Looked(0.1f);
             Unprocessed();
@@ -992,7 +992,7 @@ namespace PhotoStudio
         }
 
         // The other lighting looks: hard, from behind, and low sun.
-        private void Looked(float room)
+        private void Looked(float roomLight)
         {
             Color warmWhite = new Color(1, 0.985f, 0.96f);
             switch (Studio.LightLook)
@@ -1000,7 +1000,7 @@ namespace PhotoStudio
                 case 1:
                     Lamp("key", new Vector3(-0.62f, 0.62f, -0.48f), K("h.key", 1.35f), true, warmWhite, true);
                     Lamp("fill", new Vector3(0.8f, 0.3f, -0.52f), K("h.fill", 0.08f), false);
-                    Surround(room * 0.4f + 0.08f, K("h.above", 0.12f), room * 0.3f);
+                    Surround(roomLight * 0.4f + 0.08f, K("h.above", 0.12f), roomLight * 0.3f);
                     return;
                 case 2:
                     Vector3 left = new Vector3(-0.75f, 0.4f, 0.52f);
@@ -1008,13 +1008,13 @@ namespace PhotoStudio
                     Lamp("key", new Vector3(-0.92f, 0.3f, 0.2f), K("l.key", 0.95f), true);
                     Lamp("rim left", left, K("l.rim", 0.6f), false);
                     Lamp("rim right", right, K("l.rim", 0.6f), false);
-                    Surround(room * 0.15f, K("l.above", 0.04f), 0, Lobe(left, K("l.lobe", 0.05f)), Lobe(right, K("l.lobe", 0.05f)));
+                    Surround(roomLight * 0.15f, K("l.above", 0.04f), 0, Lobe(left, K("l.lobe", 0.05f)), Lobe(right, K("l.lobe", 0.05f)));
                     return;
                 default:
                     Lamp("key", new Vector3(-0.78f, 0.22f, -0.58f), K("t.key", 1.25f), true, new Color(1, 0.68f, 0.42f), false);
                     Lamp("sky", new Vector3(0.2f, 1, 0.1f), K("t.sky", 0.2f), false, new Color(0.55f, 0.68f, 1), false);
                     Lamp("rim", new Vector3(0.7f, 0.3f, 0.6f), K("t.rim", 0.12f), false, new Color(1, 0.8f, 0.6f), false);
-                    Surround(room * 0.5f + 0.1f, K("t.above", 0.16f), room * 0.3f);
+                    Surround(roomLight * 0.5f + 0.1f, K("t.above", 0.16f), roomLight * 0.3f);
                     // Surround reset the tints, so they are set again and the probe is forced to
                     // rebuild with them.
                     aboveTint = new Color(0.62f, 0.74f, 1);
@@ -1360,10 +1360,10 @@ namespace PhotoStudio
         {
             if (strength <= 0.001f) { return; }
             HashSet<Collider> ignored = new HashSet<Collider>();
-            List<Part> of = CraftParts;
-            if (of != null)
+            List<Part> parts = CraftParts;
+            if (parts != null)
             {
-                foreach (Part part in of)
+                foreach (Part part in parts)
                 {
                     if (part == null || part.Modules.GetModule<LaunchClamp>() == null) { continue; }
                     foreach (Collider collider in part.GetComponentsInChildren<Collider>(true)) { ignored.Add(collider); }

@@ -31,7 +31,7 @@ namespace PhotoStudio
 		/// </summary>
 		public const string Version = "0.3.0";
 
-		/// <summary>The studios, by their settlings name.</summary>
+		/// <summary>The studios, by their settings name.</summary>
 		public static readonly string[] Studios =
 		{ "white", "green screen", "showroom", "your picture", "outdoors" };
 
@@ -43,7 +43,7 @@ namespace PhotoStudio
 		static readonly string[] Named =
 		{ "white studio", "green screen", "showroom", "your picture", "outdoors" };
 
-		/// <summary>The lighting, by its settlings name.</summary>
+		/// <summary>The lighting, by its settings name.</summary>
 		static readonly string[] Looks = { "soft", "hard", "low-key", "sunset" };
 
 		/// <summary>The pictures' sizes: the screen's, twice, three times, four times.</summary>
@@ -70,7 +70,7 @@ namespace PhotoStudio
 
 		/// <summary>
 		/// 	How strong one of the studio's lamps is, against its own listed strength
-		/// 	(1 by default); 1 for anything a settlings does not touch.
+		/// 	(1 by default); 1 for anything a settings does not touch.
 		/// </summary>
 		public static float LampTimes(string name)
 		{
@@ -130,7 +130,7 @@ namespace PhotoStudio
 		/// <summary>Which side the key light comes from (0: left; 1: right).</summary>
 		public static bool KeyOnRight => side != null && side.Value == 1;
 
-		/// <summary>The lighting's look, by settlings (from 0.2.0; 0: soft, 1: hard, 2: low-key, 3: sunset).</summary>
+		/// <summary>The lighting's look, by settings (from 0.2.0; 0: soft, 1: hard, 2: low-key, 3: sunset).</summary>
 		public static int LightLook => look == null ? 0 : look.Value;
 		/// <summary>
 		/// Set in Awake and cleared in OnDestroy only while it still names that instance, so an
@@ -138,7 +138,7 @@ namespace PhotoStudio
 		/// </summary>
 		public static Studio Running { get; private set; }
 
-		/// <summary>The studio's keys, as shown in the game's settlings.</summary>
+		/// <summary>The studio's keys, as shown in the game's settings.</summary>
 		static void Keys(Mod mod)
 		{
 			// The Key label is worked out once, at Setup, from the platform the game is running
@@ -224,7 +224,7 @@ namespace PhotoStudio
 				"While the studio is open the editor's own panels and buttons are put away (the studio closes with Option-P, Alt-P elsewhere, and the settings window opens with the modifier key and K as always).");
 		}
 
-		// The fine settlings, only behind Keystone's advanced view; where Keystone
+		// The fine settings, only behind Keystone's advanced view; where Keystone
 		// lacks it, they are shown with the rest.
 		static void Fine(bool fine)
 		{
@@ -629,7 +629,7 @@ namespace PhotoStudio
 		void Click()
 		{
 			if (shutterGone) return;
-			try { Recorded(Shutters[UnityEngine.Random.Range(0, Shutters.Length)]); }
+			try { PlayClip(Shutters[UnityEngine.Random.Range(0, Shutters.Length)]); }
 			catch (Exception) { shutterGone = true; }
 		}
 
@@ -654,7 +654,7 @@ namespace PhotoStudio
 
 
 		/// <summary>Plays one shutter clip once it is loaded, through a sound source made on first use.</summary>
-		void Recorded(string name)
+		void PlayClip(string name)
 		{
 			// The callback may run after this component is gone, and Unity's overloaded == reports
 			// a destroyed object as null. The source is made on first use, with spatialBlend 0 so
