@@ -16,12 +16,12 @@ public static class Program
         // COM wrappers must be set up before any WinRT object is created, including the
         // Application.
         global::WinRT.ComWrappersSupport.InitializeComWrappers();
-        global::Microsoft.UI.Xaml.Application.Start(new global::Microsoft.UI.Xaml.ApplicationInitializationCallback((param0) =>
+        global::Microsoft.UI.Xaml.Application.Start(_ =>
         {
             // Installed before App is constructed so awaits in UI code resume on this dispatcher
             // thread.
             global::System.Threading.SynchronizationContext.SetSynchronizationContext(new global::Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(global::Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread()));
-            global::PhotoStudio.App xamlApp = new global::PhotoStudio.App();
-        }));
+            new global::PhotoStudio.App();
+        });
     }
 }

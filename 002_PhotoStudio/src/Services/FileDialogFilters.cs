@@ -7,5 +7,5 @@ public static class FileDialogFilters
     /// What the open dialog offers: the photo types the loader decodes. The editor keeps no project
     /// file of its own, so photos are all it opens.
     /// </summary>
-    public static IReadOnlyList<string> PhotoAndProjectFilter => PhotoImageLoader.SupportedFileExtensions;
+    public static IReadOnlyList<string> PhotoFileTypes => PhotoImageLoader.SupportedFileExtensions;
 }

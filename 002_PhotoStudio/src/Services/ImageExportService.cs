@@ -822,14 +822,13 @@ public sealed class ImageExportService
                     g += softBlack;
                     b += softBlack;
 
-                    const float saturation = -0.1f;
+                    const float desaturation = -0.1f;
                     var finalLuma = GetLuminance(r, g, b);
                     // A negative amount moves each channel away from luma. This is a 10%
-                    // saturation boost despite the name, and it comes before the vibrance boost
-                    // further below.
-                    r += (finalLuma - r) * saturation;
-                    g += (finalLuma - g) * saturation;
-                    b += (finalLuma - b) * saturation;
+                    // saturation boost, and it comes before the vibrance boost further below.
+                    r += (finalLuma - r) * desaturation;
+                    g += (finalLuma - g) * desaturation;
+                    b += (finalLuma - b) * desaturation;
 
                     var maxChannel = MathF.Max(r, MathF.Max(g, b));
                     var minChannel = MathF.Min(r, MathF.Min(g, b));
@@ -1277,17 +1276,17 @@ public sealed class ImageExportService
     private static string BuildOutputPath(string sourcePath, string? outputDirectory = null)
     {
         var directory = !string.IsNullOrWhiteSpace(outputDirectory)
-            ? outputDirectory!
+            ? outputDirectory
             : Path.GetDirectoryName(sourcePath) ?? Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
-        var basePath = Path.GetFileNameWithoutExtension(sourcePath);
-        var outputPath = Path.Combine(directory, $"{basePath}_edited.jpg");
+        var baseName = Path.GetFileNameWithoutExtension(sourcePath);
+        var outputPath = Path.Combine(directory, $"{baseName}_edited.jpg");
         var counter = 1;
 
         // The name never overwrites an existing file: photo_edited.jpg, then photo_edited_1.jpg,
         // _2 and so on. The check and the later save are not atomic.
         while (File.Exists(outputPath))
         {
-            outputPath = Path.Combine(directory, $"{basePath}_edited_{counter++}.jpg");
+            outputPath = Path.Combine(directory, $"{baseName}_edited_{counter++}.jpg");
         }
 
         return outputPath;

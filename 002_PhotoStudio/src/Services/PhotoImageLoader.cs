@@ -13,7 +13,7 @@ namespace PhotoStudio.Services;
 /// </summary>
 public static class PhotoImageLoader
 {
-    private const int ThumbnailMaxDimension = 260;
+    internal const int ThumbnailMaxDimension = 260;
 
     /// <summary>Extensions of the formats ImageSharp decodes, as file pickers take them.</summary>
     public static IReadOnlyList<string> SupportedFileExtensions { get; } =

@@ -96,7 +96,7 @@ public sealed class UpdateLauncherService
         return string.IsNullOrWhiteSpace(environmentUrl) ? DefaultManifestUrl : environmentUrl;
     }
 
-    public static string GetCurrentVersion() => "3.0.8";
+    public static string GetCurrentVersion() => AppVersion.Current;
 
     /// <summary>
     /// Probes the app folder, then its parent, then build-output paths; the first existing file

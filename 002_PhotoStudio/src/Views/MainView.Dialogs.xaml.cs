@@ -32,8 +32,8 @@ public sealed partial class MainView
         {
             // The picker needs the owning window's id so the dialog is parented to this app
             // window.
-            var window = GetWindowHandle();
-            var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(window);
+            var windowHandle = GetWindowHandle();
+            var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(windowHandle);
             var picker = new Microsoft.Windows.Storage.Pickers.FolderPicker(windowId)
             {
                 SuggestedStartLocation = Microsoft.Windows.Storage.Pickers.PickerLocationId.PicturesLibrary,

@@ -436,7 +436,7 @@ public sealed partial class MainView : Page
                 var thumbnailBytes = await Task.Run(() => CreateThumbnailBytes(photo.Path, cancellationToken), cancellationToken);
                 var thumbnail = new BitmapImage
                 {
-                    DecodePixelWidth = 260
+                    DecodePixelWidth = PhotoImageLoader.ThumbnailMaxDimension
                 };
                 using var stream = new MemoryStream(thumbnailBytes, writable: false);
                 await thumbnail.SetSourceAsync(stream.AsRandomAccessStream());
@@ -484,7 +484,7 @@ public sealed partial class MainView : Page
         {
         }
 
-        using var image = PhotoImageLoader.LoadRgba32(path, 260);
+        using var image = PhotoImageLoader.LoadRgba32(path, PhotoImageLoader.ThumbnailMaxDimension);
         cancellationToken.ThrowIfCancellationRequested();
         using var memoryStream = new MemoryStream();
         image.Save(memoryStream, new SixLabors.ImageSharp.Formats.Png.PngEncoder

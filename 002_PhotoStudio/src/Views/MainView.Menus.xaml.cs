@@ -486,7 +486,7 @@ public sealed partial class MainView : Page
 
         picker.SuggestedStartLocation = PickerLocationId.PicturesLibrary;
         picker.ViewMode = PickerViewMode.Thumbnail;
-        foreach (var filter in FileDialogFilters.PhotoAndProjectFilter)
+        foreach (var filter in FileDialogFilters.PhotoFileTypes)
         {
             picker.FileTypeFilter.Add(filter);
         }

@@ -42,7 +42,7 @@ public sealed partial class MainView : Microsoft.UI.Xaml.Controls.Page
         if (targets.Count > 0) await PermanentlyDeleteAsync(targets);
     }
 
-    private void DeleteCheckedItems_Click(object sender, RoutedEventArgs e)
+    private void ClearChecked_Click(object sender, RoutedEventArgs e)
     {
         if (viewModel.CheckedPhotos.Count > 0)
         {

@@ -97,8 +97,7 @@ public sealed partial class MainView : Page
             }
         }
 
-        using Image<Rgba32> loaded = PhotoImageLoader.LoadRgba32(photo.Path, PreviewMaxDimension);
-        Image<Rgba32> cached = loaded.Clone();
+        Image<Rgba32> cached = PhotoImageLoader.LoadRgba32(photo.Path, PreviewMaxDimension);
         lock (previewSourceLock)
         {
             // The replaced cached image is disposed here, which is why callers only ever receive

@@ -86,8 +86,7 @@ public sealed partial class MainView : Page
             // The kind is read back from Tag when the button is clicked. The pattern match skips
             // the call if Tag no longer holds an AdjustmentKind.
             button.Click += (_, _) => {
-                var requestedKind = button.Tag;
-                if (requestedKind is AdjustmentKind dialogKind) ConfigureSliderForKind(dialogKind);
+                if (button.Tag is AdjustmentKind dialogKind) ConfigureSliderForKind(dialogKind);
             };
             dialogButtons[button] = kind;
             return button;
