@@ -2,7 +2,7 @@
 """Stand-in for PhotoStudio's update server (a plain static web server holding manifest.json and the package zip).
 
 It zips a folder into a package, writes manifest.json beside it with the zip's real SHA-256 (fields as
-001_Updater/src/UpdateManifest.cs reads them), and serves the whole root folder on 127.0.0.1.
+Updater/src/UpdateManifest.cs reads them), and serves the whole root folder on 127.0.0.1.
 Prints the manifest's URL on its first line, then serves until stopped.
 """
 import argparse

@@ -16,7 +16,7 @@ internal sealed record UpdaterResult(IReadOnlyList<string> Statuses, IReadOnlyLi
 internal static partial class UpdaterHarness {
     public static readonly string RepoRoot = FindRepoRoot();
     private static readonly string Configuration = typeof(UpdaterHarness).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "Configuration").Value!;
-    public static readonly string UpdaterExe = Path.Combine(RepoRoot, "001_Updater", "bin", Configuration, "net48", "Updater.exe");
+    public static readonly string UpdaterExe = Path.Combine(RepoRoot, "Updater", "bin", Configuration, "net48", "Updater.exe");
     /// <summary>The copy the editor's build puts beside the app, which the editor starts from a lone temp copy.</summary>
     public static readonly string EditorUpdaterExe = Path.Combine(RepoRoot, "PhotoStudio", "bin", Configuration, "net10.0-windows10.0.19041.0", "Updater.exe");
     public static readonly string AppStandIn = Path.Combine(RepoRoot, "stubs", "PhotoStudioApp", "bin", Configuration, "net48", "PhotoStudio.exe");
